@@ -1,0 +1,411 @@
+/*
+ * Holds the data types and helpers behind a form that changes a local database server's
+ * administrator password, plus a byte-oriented decoder built from a sliding output window,
+ * adaptive bit probabilities and literal/match states. LzWindow collects decoded bytes in a
+ * circular buffer and writes them to an attached stream in chunks, while BitDecoder consumes input
+ * through a RangeDecoder and adjusts its probability after every bit. A caller must Resize the
+ * window before Attach, and Detach so the final bytes are flushed.
+ */
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Resources;
+using System.Windows.Forms;
+
+public enum ActivationStatus : int
+{
+	Ok = 0,
+	NoConnection = 1,
+	BadReply = 2,
+	Banned = 3,
+	Corrupted = 4,
+	BadCode = 5,
+	AlreadyUsed = 6,
+	SerialUnknown = 7,
+	Expired = 8,
+	NotAvailable = 9,
+}
+
+public enum Access : uint
+{
+	Four = 4u,
+	Three = 3u,
+	Five = 5u,
+	Two = 2u,
+	Zero = 0u,
+	One = 1u,
+	Six = 6u,
+}
+
+public enum OpenFlags : uint
+{
+	None = 0u,
+	Combined48 = 48u,
+	Bit16 = 16u,
+	Bit64 = 64u,
+	Group48 = 48u,
+	Flag64 = 64u,
+	Bit128 = 128u,
+	Alias16 = 16u,
+	Shadow16 = 16u,
+	Bit32 = 32u,
+}
+
+public class LicenseRecord
+{
+	public DateTime IssuedOn;
+
+	public byte[] Signature;
+
+	public string LicenseKey;
+
+	public int Seats;
+
+	public DateTime ExpiresOn;
+
+	public string Product;
+
+	public BABB7BB1 Status;
+
+}
+
+public class ValueStore
+{
+	private readonly Dictionary<string, uint> _offsets;
+
+	private WordBuffer _buffer;
+
+}
+
+public class Mixer
+{
+	private uint _state;
+
+	/// <summary>
+	/// Returns the input XORed with the current state, then rotates the state left by 7 bits and
+	/// folds that output in, so equal inputs give different results on successive calls.
+	/// </summary>
+	public uint Mix(uint value)
+	{
+		uint mixed = value ^ _state;
+		_state = ((_state << 7 | _state >> 25) ^ mixed);
+		return mixed;
+	}
+
+	public Mixer()
+	{
+		_state = 2033080470u;
+	}
+
+}
+
+internal abstract class LzmaState
+{
+	protected LzmaState()
+	{
+	}
+
+	/// <summary>
+	/// Maps a length to a group of 0 to 3, e.g. 2 gives 0, 4 gives 2, and 9 gives 3; since the
+	/// subtraction is unsigned, 0 or 1 wraps to a huge value and also gives 3.
+	/// </summary>
+	public static uint ToStateGroup(uint length)
+	{
+		length -= 2u;
+		if (length < 4u)
+		{
+			return length;
+		}
+		return 3u;
+	}
+
+	public struct State
+	{
+		public uint Value;
+
+		/// <summary>
+		/// States 0 to 6 count as following a literal; the three SetAfter methods pick a lower
+		/// target from those states and a higher one otherwise.
+		/// </summary>
+		public bool IsLiteral()
+		{
+			return Value < 7u;
+		}
+
+		public void SetAfterLongRep()
+		{
+			Value = (uint)(Value < 7u ? 8 : 11);
+		}
+
+		public void SetAfterShortRep()
+		{
+			Value = (uint)(Value < 7u ? 9 : 11);
+		}
+
+		public void SetAfterMatch()
+		{
+			Value = (uint)(Value < 7u ? 7 : 10);
+		}
+
+		/// <summary>
+		/// Steps the state back toward the literal range, e.g. 10 becomes 4, 5 becomes 2, and
+		/// anything below 4 becomes 0.
+		/// </summary>
+		public void UpdateAfterLiteral()
+		{
+			if (Value < 4u)
+			{
+				Value = 0u;
+				return;
+			}
+			if (Value < 10u)
+			{
+				Value -= 3u;
+				return;
+			}
+			Value -= 6u;
+		}
+
+		public void Reset()
+		{
+			Value = 0u;
+		}
+
+	}
+
+}
+
+public class LzWindow
+{
+	private Stream _stream;
+
+	private uint _pos;
+
+	private uint _streamPos;
+
+	private uint _windowSize;
+
+	public uint TotalPos;
+
+	private byte[] _buffer;
+
+	private uint _mode = 1u;
+
+	public LzWindow()
+	{
+	}
+
+	/// <summary>
+	/// Copies byte by byte, so a match longer than its distance repeats recent output, e.g.
+	/// distance 0 with length 3 writes the previous byte three times.
+	/// </summary>
+	public void CopyMatch(uint distance, uint length)
+	{
+		// An underflow makes pos huge, and adding the window size wraps it, e.g. window 8, _pos 2,
+		// distance 4 gives 5.
+		uint pos = this._pos - distance - 1u;
+		if (pos >= this._windowSize)
+		{
+			pos += this._windowSize;
+		}
+		for (; length > 0u; length--)
+		{
+			if (pos >= this._windowSize)
+			{
+				pos = 0u;
+			}
+			this._buffer[(int)this._pos++] = this._buffer[(int)pos++];
+			if (this._pos >= this._windowSize)
+			{
+				this.Flush();
+			}
+		}
+	}
+
+	public void PutByte(byte value)
+	{
+		this._buffer[(int)this._pos++] = value;
+		if (this._pos >= this._windowSize)
+		{
+			this.Flush();
+		}
+	}
+
+	/// <summary>
+	/// Writes only bytes produced since the last flush, then wraps _pos to 0 once the buffer end is
+	/// reached.
+	/// </summary>
+	public void Flush()
+	{
+		uint size = this._pos - this._streamPos;
+		if (size == 0u)
+		{
+			return;
+		}
+		this._stream.Write(this._buffer, (int)this._streamPos, (int)size);
+		if (this._pos >= this._windowSize)
+		{
+			this._pos = 0u;
+		}
+		this._streamPos = this._pos;
+	}
+
+	/// <summary>
+	/// Detach flushes bytes still pending for the previous stream; with solid set, the window keeps
+	/// its contents so later matches can reach back into earlier output.
+	/// </summary>
+	public void Attach(Stream stream, bool solid)
+	{
+		this.Detach();
+		this._stream = stream;
+		if (!solid)
+		{
+			this._streamPos = 0u;
+			this._pos = 0u;
+			this.TotalPos = 0u;
+		}
+	}
+
+	public void Detach()
+	{
+		this.Flush();
+		this._stream = null;
+	}
+
+	public byte GetByteAt(uint distance)
+	{
+		uint pos = this._pos - distance - 1u;
+		if (pos >= this._windowSize)
+		{
+			pos += this._windowSize;
+		}
+		return this._buffer[(int)pos];
+	}
+
+	/// <summary>
+	/// The buffer is reallocated only when the size changes, but the positions are always reset to
+	/// the start.
+	/// </summary>
+	public void Resize(uint windowSize)
+	{
+		if (this._windowSize != windowSize)
+		{
+			this._buffer = new byte[(int)windowSize];
+		}
+		this._windowSize = windowSize;
+		this._pos = 0u;
+		this._streamPos = 0u;
+	}
+
+}
+
+internal struct BitDecoder
+{
+	private uint _probability;
+
+	public uint DecodeBit(RangeDecoder decoder)
+	{
+		// The bound splits the decoder's CD908480 by this probability; both branches shift in one
+		// more input byte once CD908480 drops below 2^24.
+		uint bound = (decoder.CD908480 >> 11) * this._probability;
+		if (decoder.hz < bound)
+		{
+			decoder.CD908480 = bound;
+			// Moves the probability 1/32 of the way toward 2048 after a zero, or toward 0 after a
+			// one.
+			this._probability += (2048u - this._probability >> 5);
+			if (decoder.CD908480 < 16777216u)
+			{
+				decoder.hz = (decoder.hz << 8 | (byte)decoder.hy.ReadByte());
+				decoder.CD908480 <<= 8;
+			}
+			return 0u;
+		}
+		decoder.CD908480 -= bound;
+		decoder.hz -= bound;
+		this._probability -= this._probability >> 5;
+		if (decoder.CD908480 < 16777216u)
+		{
+			decoder.hz = (decoder.hz << 8 | (byte)decoder.hy.ReadByte());
+			decoder.CD908480 <<= 8;
+		}
+		return 1u;
+	}
+
+	public void Reset()
+	{
+		// 1024 is half of 2048, so zero and one start out equally likely.
+		this._probability = 1024u;
+	}
+
+}
+
+[DebuggerNonUserCode]
+[global::System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
+internal class Strings
+{
+	private static ResourceManager resourceMan;
+
+	private static CultureInfo resourceCulture;
+
+}
+
+[Serializable]
+internal struct PackedKey
+{
+	private readonly int _length;
+
+	private readonly uint[] _words;
+
+	private static readonly PackedKey _first;
+
+	private static readonly PackedKey _second;
+
+	private static readonly PackedKey _third;
+
+	private static readonly PackedKey _fourth;
+
+}
+
+internal struct RangeCoderState
+{
+	private int _count;
+
+	private uint _value;
+
+	private uint[] _table;
+
+	private bool _initialized;
+
+}
+
+public class DatabaseForm : Form
+{
+	private IContainer components;
+
+	private Button changeButton;
+
+	private TextBox passwordTextBox;
+
+	private TextBox confirmTextBox;
+
+	private Label titleLabel;
+
+	private Label passwordLabel;
+
+	private Label confirmLabel;
+
+	private ToolTip passwordToolTip;
+
+	private ToolTip confirmToolTip;
+
+	/// <summary>
+	/// Connects to the master database on the local server as the signed-in Windows account, with
+	/// no stored user name or password.
+	/// </summary>
+	private const string ConnectionString = "Data Source=localhost;Initial Catalog=master;Integrated Security=True";
+
+}
