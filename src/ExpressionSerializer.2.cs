@@ -16,8 +16,31 @@ public partial class ExpressionSerializer
 {
     private abstract partial class Value
     {
+        private int storedInt;
+
         protected Value()
         {
+        }
+
+        public abstract object GetObject();
+
+        /// <summary>
+        /// Holders that replace what they hold override __n05899edbe75cedea3289d5df, so setting
+        /// goes there unless a subclass overrides SetObject itself.
+        /// </summary>
+        public virtual void SetObject(object value)
+        {
+            __n05899edbe75cedea3289d5df(value);
+        }
+
+        public virtual void __n05899edbe75cedea3289d5df(object value)
+        {
+            throw new InvalidOperationException();
+        }
+
+        public virtual Value Clone()
+        {
+            return (Value)MemberwiseClone();
         }
 
         /// <summary>
@@ -128,6 +151,36 @@ public partial class ExpressionSerializer
             return Convert.ToSingle(GetObject());
         }
 
+        public virtual double ToDouble()
+        {
+            return Convert.ToDouble(GetObject());
+        }
+
+        public virtual char ToChar()
+        {
+            return Convert.ToChar(GetObject());
+        }
+
+        public virtual sbyte ToSByte()
+        {
+            return Convert.ToSByte(GetObject());
+        }
+
+        public virtual IntPtr ToIntPtr()
+        {
+            return new IntPtr(Convert.ToInt64(GetObject()));
+        }
+
+        public virtual UIntPtr ToUIntPtr()
+        {
+            return new UIntPtr(Convert.ToUInt64(GetObject()));
+        }
+
+        public virtual UIntPtr AsNativeUInt()
+        {
+            return ToUIntPtr();
+        }
+
         /// <summary>
         /// Result is 1 when the object is null or its runtime type equals, derives from or
         /// implements type, else 0, so a null matches any type; a string checked against object
@@ -157,6 +210,49 @@ public partial class ExpressionSerializer
         }
     }
 
+    private abstract class NumericValue : Value
+    {
+    }
+
+    private abstract class IndexedValueAccessor : Value
+    {
+    }
+
+    private sealed class Int32Value : NumericValue
+    {
+        private int value;
+
+        public Int32Value(int value)
+        {
+            this.value = value;
+        }
+
+        public override object GetObject()
+        {
+            return value;
+        }
+    }
+
+    private sealed class NativeIntValue : NumericValue
+    {
+        private IntPtr value;
+
+        public NativeIntValue(IntPtr value)
+        {
+            this.value = value;
+        }
+
+        public override object GetObject()
+        {
+            return value;
+        }
+
+        public override IntPtr ToIntPtr()
+        {
+            return value;
+        }
+    }
+
     /// <summary>
     /// Read-only record of a kind byte, an index and an offset, created through
     /// BlockInfo.AddRecord.
@@ -166,6 +262,13 @@ public partial class ExpressionSerializer
         private int index;
         private int offset;
         private byte kind;
+
+        public ExceptionHandlers(byte kind, int index, int offset)
+        {
+            this.kind = kind;
+            this.index = index;
+            this.offset = offset;
+        }
 
         public int GetIndex()
         {
@@ -186,7 +289,7 @@ public partial class ExpressionSerializer
     private sealed class BlockInfo
     {
         private int priority;
-        private List<ExceptionHandlers> records;
+        private List<ExceptionHandlers> records = new List<ExceptionHandlers>();
         private int count;
 
         /// <summary>
@@ -264,6 +367,11 @@ public partial class ExpressionSerializer
         /// convertible to float can be combined.
         /// </summary>
         private float value;
+
+        public LogicalOps(float value)
+        {
+            this.value = value;
+        }
 
         public static Value Add(Value left, Value right)
         {
@@ -474,6 +582,17 @@ public partial class ExpressionSerializer
         private Value target;
         private Enum enumValue;
 
+        public EnumProxy(Enum value)
+        {
+            enumValue = value;
+            target = FromEnum(value);
+        }
+
+        public override object GetObject()
+        {
+            return target.GetObject();
+        }
+
         /// <summary>
         /// Widens by underlying type: signed types up to 32 bits go through Int32, unsigned ones up
         /// to 32 bits are reinterpreted as int (UInt32 0xFFFFFFFF becomes -1), and 64-bit types go
@@ -556,6 +675,12 @@ public partial class ExpressionSerializer
         /// </summary>
         private int index;
         private Array array;
+
+        public ArrayElementValue(Array array, int index)
+        {
+            this.array = array;
+            this.index = index;
+        }
 
         public override Value Clone()
         {

@@ -16,6 +16,21 @@ public partial class ExpressionSerializer
 	private sealed partial class ShortValue : Value
 	{
 		
+		private ushort shortValue;
+
+		
+		public ShortValue(ushort value)
+		{
+			this.shortValue = value;
+		}
+
+		
+		public override object GetObject()
+		{
+			return this.shortValue;
+		}
+
+		
 		public override uint AsUInt32()
 		{
 			// Zero-extends the 16-bit value, so 0xFFFF reads back as 65535.
@@ -42,6 +57,12 @@ public partial class ExpressionSerializer
 		/// own.
 		/// </summary>
 		private Value inner;
+
+		
+		public ObjectWrapper(Value value)
+		{
+			this.inner = value;
+		}
 
 		
 		public override object GetFieldValue(FieldInfo field)
@@ -91,6 +112,13 @@ public partial class ExpressionSerializer
 
 		
 		private object boxedValue;
+
+		
+		public PointerValue2(object value, Type type)
+		{
+			this.boxedValue = value;
+			this.valueType = type;
+		}
 
 		
 		public override unsafe NumericValue AsNumericValue()
@@ -253,6 +281,12 @@ public partial class ExpressionSerializer
 	{
 		
 		private byte byteValue;
+
+		
+		public ByteValue(byte value)
+		{
+			this.byteValue = value;
+		}
 
 		
 		public override object GetObject()
@@ -489,6 +523,12 @@ public partial class ExpressionSerializer
 	{
 		
 		private long longValue;
+
+		
+		public LongValue(long value)
+		{
+			this.longValue = value;
+		}
 
 		
 		public override object GetObject()

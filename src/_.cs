@@ -68,7 +68,7 @@ public class LicenseRecord
 
 	public string Product;
 
-	public BABB7BB1 Status;
+	public ActivationStatus Status;
 
 }
 
@@ -76,7 +76,7 @@ public class ValueStore
 {
 	private readonly Dictionary<string, uint> _offsets;
 
-	private WordBuffer _buffer;
+	private PackedKey _buffer;
 
 }
 
@@ -343,6 +343,16 @@ internal struct BitDecoder
 
 }
 
+internal class RangeDecoder
+{
+	public uint CD908480;
+
+	public uint hz;
+
+	public Stream hy;
+
+}
+
 [DebuggerNonUserCode]
 [global::System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
 internal class Strings
@@ -407,5 +417,15 @@ public class DatabaseForm : Form
 	/// no stored user name or password.
 	/// </summary>
 	private const string ConnectionString = "Data Source=localhost;Initial Catalog=master;Integrated Security=True";
+
+}
+
+internal static class Program
+{
+	[STAThread]
+	private static void Main()
+	{
+		Application.Run(new DatabaseForm());
+	}
 
 }
