@@ -418,6 +418,106 @@ public class DatabaseForm : Form
 	/// </summary>
 	private const string ConnectionString = "Data Source=localhost;Initial Catalog=master;Integrated Security=True";
 
+	public DatabaseForm()
+	{
+		this.InitializeComponent();
+	}
+
+	protected override void Dispose(bool disposing)
+	{
+		if (disposing && this.components != null)
+		{
+			this.components.Dispose();
+		}
+		base.Dispose(disposing);
+	}
+
+	private void InitializeComponent()
+	{
+		this.components = new System.ComponentModel.Container();
+		this.titleLabel = new System.Windows.Forms.Label();
+		this.passwordLabel = new System.Windows.Forms.Label();
+		this.passwordTextBox = new System.Windows.Forms.TextBox();
+		this.confirmLabel = new System.Windows.Forms.Label();
+		this.confirmTextBox = new System.Windows.Forms.TextBox();
+		this.changeButton = new System.Windows.Forms.Button();
+		this.passwordToolTip = new System.Windows.Forms.ToolTip(this.components);
+		this.confirmToolTip = new System.Windows.Forms.ToolTip(this.components);
+		this.SuspendLayout();
+		// 
+		// titleLabel
+		// 
+		this.titleLabel.AutoSize = true;
+		this.titleLabel.Location = new System.Drawing.Point(12, 9);
+		this.titleLabel.Name = "titleLabel";
+		this.titleLabel.Size = new System.Drawing.Size(260, 13);
+		this.titleLabel.TabIndex = 0;
+		this.titleLabel.Text = "Change the sa password of the local SQL Server";
+		// 
+		// passwordLabel
+		// 
+		this.passwordLabel.AutoSize = true;
+		this.passwordLabel.Location = new System.Drawing.Point(12, 40);
+		this.passwordLabel.Name = "passwordLabel";
+		this.passwordLabel.Size = new System.Drawing.Size(78, 13);
+		this.passwordLabel.TabIndex = 1;
+		this.passwordLabel.Text = "New password:";
+		// 
+		// passwordTextBox
+		// 
+		this.passwordTextBox.Location = new System.Drawing.Point(120, 37);
+		this.passwordTextBox.Name = "passwordTextBox";
+		this.passwordTextBox.Size = new System.Drawing.Size(160, 20);
+		this.passwordTextBox.TabIndex = 2;
+		this.passwordTextBox.UseSystemPasswordChar = true;
+		// 
+		// confirmLabel
+		// 
+		this.confirmLabel.AutoSize = true;
+		this.confirmLabel.Location = new System.Drawing.Point(12, 70);
+		this.confirmLabel.Name = "confirmLabel";
+		this.confirmLabel.Size = new System.Drawing.Size(94, 13);
+		this.confirmLabel.TabIndex = 3;
+		this.confirmLabel.Text = "Confirm password:";
+		// 
+		// confirmTextBox
+		// 
+		this.confirmTextBox.Location = new System.Drawing.Point(120, 67);
+		this.confirmTextBox.Name = "confirmTextBox";
+		this.confirmTextBox.Size = new System.Drawing.Size(160, 20);
+		this.confirmTextBox.TabIndex = 4;
+		this.confirmTextBox.UseSystemPasswordChar = true;
+		// 
+		// changeButton
+		// 
+		this.changeButton.Location = new System.Drawing.Point(205, 100);
+		this.changeButton.Name = "changeButton";
+		this.changeButton.Size = new System.Drawing.Size(75, 23);
+		this.changeButton.TabIndex = 5;
+		this.changeButton.Text = "Change";
+		this.changeButton.UseVisualStyleBackColor = true;
+		// 
+		// DatabaseForm
+		// 
+		this.AcceptButton = this.changeButton;
+		this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+		this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+		this.ClientSize = new System.Drawing.Size(292, 135);
+		this.Controls.Add(this.titleLabel);
+		this.Controls.Add(this.passwordLabel);
+		this.Controls.Add(this.passwordTextBox);
+		this.Controls.Add(this.confirmLabel);
+		this.Controls.Add(this.confirmTextBox);
+		this.Controls.Add(this.changeButton);
+		this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+		this.MaximizeBox = false;
+		this.Name = "DatabaseForm";
+		this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+		this.Text = "Security";
+		this.ResumeLayout(false);
+		this.PerformLayout();
+	}
+
 }
 
 internal static class Program
