@@ -10,6 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Data;
+using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
 using System.Resources;
@@ -423,6 +425,46 @@ public class DatabaseForm : Form
 		this.InitializeComponent();
 	}
 
+	private void changeButton_Click(object sender, EventArgs e)
+	{
+		if (this.passwordTextBox.Text.Length == 0)
+		{
+			this.passwordToolTip.Show("Enter the new password.", this.passwordTextBox);
+			return;
+		}
+		if (this.confirmTextBox.Text != this.passwordTextBox.Text)
+		{
+			this.confirmToolTip.Show("The passwords do not match.", this.confirmTextBox);
+			return;
+		}
+		MessageBox.Show(this, this.ChangePassword(this.passwordTextBox.Text), this.Text);
+	}
+
+	/// <summary>
+	/// Changes the sa password through sp_password, with the password as a parameter, and returns
+	/// the message for the user: success, or the server's error.
+	/// </summary>
+	private string ChangePassword(string password)
+	{
+		try
+		{
+			using (SqlConnection connection = new SqlConnection(ConnectionString))
+			using (SqlCommand command = new SqlCommand("sp_password", connection))
+			{
+				command.CommandType = CommandType.StoredProcedure;
+				command.Parameters.AddWithValue("@new", password);
+				command.Parameters.AddWithValue("@loginame", "sa");
+				connection.Open();
+				command.ExecuteNonQuery();
+			}
+			return "The sa password was changed.";
+		}
+		catch (SqlException ex)
+		{
+			return ex.Message;
+		}
+	}
+
 	protected override void Dispose(bool disposing)
 	{
 		if (disposing && this.components != null)
@@ -496,6 +538,7 @@ public class DatabaseForm : Form
 		this.changeButton.TabIndex = 5;
 		this.changeButton.Text = "Change";
 		this.changeButton.UseVisualStyleBackColor = true;
+		this.changeButton.Click += new System.EventHandler(this.changeButton_Click);
 		// 
 		// DatabaseForm
 		// 
