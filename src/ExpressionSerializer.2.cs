@@ -52,9 +52,15 @@ public partial class ExpressionSerializer
         {
             object obj = GetObject();
             // A primitive held where a struct's field is wanted is taken as an address: the struct
-            // is copied out of memory at ToIntPtr() and the field is set on that copy.
+            // is copied out of memory at ToIntPtr(), the field is set on that copy, and the copy is
+            // written back to that address, which the wrapper keeps.
             if (obj != null && field.DeclaringType.IsValueType && obj.GetType().IsPrimitive)
+            {
                 obj = Marshal.PtrToStructure(ToIntPtr(), field.DeclaringType);
+                field.SetValue(obj, value);
+                Marshal.StructureToPtr(obj, ToIntPtr(), false);
+                return;
+            }
             field.SetValue(obj, value);
             if (!(obj is ValueType))
                 return;

@@ -246,7 +246,12 @@ public class ExpressionSerializerTests
 		object buffer = Interpreter.New("ArgumentBuffer");
 		IntPtr address = (IntPtr)Interpreter.Call(buffer, "PinObject", points);
 		// A number where a struct's field is wanted is read as the struct's address.
-		Assert.Equal(9, Interpreter.Call(Long(address.ToInt64()), "GetFieldValue", typeof(Point).GetField("Y")));
+		object pointer = Long(address.ToInt64());
+		Assert.Equal(9, Interpreter.Call(pointer, "GetFieldValue", typeof(Point).GetField("Y")));
+		// Setting a field through that address changes the struct in memory, and the number stays.
+		Interpreter.Call(pointer, "SetFieldValue", typeof(Point).GetField("Y"), 5);
+		Assert.Equal(5, points[0].Y);
+		Assert.Equal(address.ToInt64(), Interpreter.Read(pointer));
 		Assert.Throws<ArgumentException>(() => Interpreter.Call(buffer, "PinObject", new object[] { new Box() }));
 		((IDisposable)buffer).Dispose();
 		((IDisposable)buffer).Dispose();
