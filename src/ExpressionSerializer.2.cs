@@ -2,7 +2,7 @@
  * Wraps interpreter operands in Value objects that convert between numeric types, do float
  * arithmetic and comparisons, and read or write fields and array elements through reflection.
  * Comparisons return an Int32Value holding flag bits: 1 for equal or matching, 32 for less-than, 0
- * otherwise. Write-backs go through __n05899edbe75cedea3289d5df, which each subclass shown here
+ * otherwise. Write-backs go through ReplaceObject, which each subclass shown here
  * overrides to replace what it holds, so a struct changed by reflection is stored again in its
  * wrapper. ArgumentBuffer keeps objects pinned until disposed, and BlockInfo orders blocks by
  * count and priority while collecting kind, index and offset records.
@@ -25,15 +25,15 @@ public partial class ExpressionSerializer
         public abstract object GetObject();
 
         /// <summary>
-        /// Holders that replace what they hold override __n05899edbe75cedea3289d5df, so setting
+        /// Holders that replace what they hold override ReplaceObject, so setting
         /// goes there unless a subclass overrides SetObject itself.
         /// </summary>
         public virtual void SetObject(object value)
         {
-            __n05899edbe75cedea3289d5df(value);
+            ReplaceObject(value);
         }
 
-        public virtual void __n05899edbe75cedea3289d5df(object value)
+        public virtual void ReplaceObject(object value)
         {
             throw new InvalidOperationException();
         }
@@ -45,7 +45,7 @@ public partial class ExpressionSerializer
 
         /// <summary>
         /// Reflection on a boxed struct changes the box, not the wrapper's value, so after the
-        /// field is set the changed box is handed to __n05899edbe75cedea3289d5df to be stored
+        /// field is set the changed box is handed to ReplaceObject to be stored
         /// again; reference-type owners are changed in place and need no write-back.
         /// </summary>
         public virtual void SetFieldValue(FieldInfo field, object value)
@@ -64,7 +64,7 @@ public partial class ExpressionSerializer
             field.SetValue(obj, value);
             if (!(obj is ValueType))
                 return;
-            __n05899edbe75cedea3289d5df(obj);
+            ReplaceObject(obj);
         }
 
         /// <summary>
@@ -454,7 +454,7 @@ public partial class ExpressionSerializer
             return value;
         }
 
-        public override void __n05899edbe75cedea3289d5df(object obj)
+        public override void ReplaceObject(object obj)
         {
             // Accepts any convertible replacement and narrows it to float, so a double write-back
             // loses precision.
@@ -568,7 +568,7 @@ public partial class ExpressionSerializer
             return boxedValue;
         }
 
-        public override void __n05899edbe75cedea3289d5df(object value)
+        public override void ReplaceObject(object value)
         {
             boxedValue = value;
         }
@@ -698,7 +698,7 @@ public partial class ExpressionSerializer
             return array.GetType().GetElementType();
         }
 
-        public override void __n05899edbe75cedea3289d5df(object value)
+        public override void ReplaceObject(object value)
         {
             // Array.SetValue accepts only widening primitive conversions, so the value is first
             // converted to the element type; writing Int32 5 into a byte[] stores 5, while 300
