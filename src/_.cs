@@ -310,29 +310,29 @@ internal struct BitDecoder
 
 	public uint DecodeBit(RangeDecoder decoder)
 	{
-		// The bound splits the decoder's CD908480 by this probability; both branches shift in one
-		// more input byte once CD908480 drops below 2^24.
-		uint bound = (decoder.CD908480 >> 11) * this._probability;
-		if (decoder.hz < bound)
+		// The bound splits the decoder's range by this probability; both branches shift in one
+		// more input byte once the range drops below 2^24.
+		uint bound = (decoder.Range >> 11) * this._probability;
+		if (decoder.Code < bound)
 		{
-			decoder.CD908480 = bound;
+			decoder.Range = bound;
 			// Moves the probability 1/32 of the way toward 2048 after a zero, or toward 0 after a
 			// one.
 			this._probability += (2048u - this._probability >> 5);
-			if (decoder.CD908480 < 16777216u)
+			if (decoder.Range < 16777216u)
 			{
-				decoder.hz = (decoder.hz << 8 | (byte)decoder.hy.ReadByte());
-				decoder.CD908480 <<= 8;
+				decoder.Code = (decoder.Code << 8 | (byte)decoder.Stream.ReadByte());
+				decoder.Range <<= 8;
 			}
 			return 0u;
 		}
-		decoder.CD908480 -= bound;
-		decoder.hz -= bound;
+		decoder.Range -= bound;
+		decoder.Code -= bound;
 		this._probability -= this._probability >> 5;
-		if (decoder.CD908480 < 16777216u)
+		if (decoder.Range < 16777216u)
 		{
-			decoder.hz = (decoder.hz << 8 | (byte)decoder.hy.ReadByte());
-			decoder.CD908480 <<= 8;
+			decoder.Code = (decoder.Code << 8 | (byte)decoder.Stream.ReadByte());
+			decoder.Range <<= 8;
 		}
 		return 1u;
 	}
@@ -347,11 +347,11 @@ internal struct BitDecoder
 
 internal class RangeDecoder
 {
-	public uint CD908480;
+	public uint Range;
 
-	public uint hz;
+	public uint Code;
 
-	public Stream hy;
+	public Stream Stream;
 
 }
 

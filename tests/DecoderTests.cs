@@ -27,24 +27,24 @@ public class DecoderTests
 	public void BitDecoderDecodesBitsAndShiftsInBytes()
 	{
 		RangeDecoder decoder = new RangeDecoder();
-		decoder.CD908480 = 0x01000000u;
-		decoder.hz = 0x00C00000u;
-		decoder.hy = new MemoryStream(new byte[] { 0x80 });
+		decoder.Range = 0x01000000u;
+		decoder.Code = 0x00C00000u;
+		decoder.Stream = new MemoryStream(new byte[] { 0x80 });
 		BitDecoder bit = new BitDecoder();
 		bit.Reset();
 		// Bound (2^24 >> 11) * 1024 = 0x800000 is not above the code: a 1, leaving range 0x800000
 		// and code 0x400000; the range is below 2^24, so the byte 0x80 is shifted in.
 		Assert.Equal(1u, bit.DecodeBit(decoder));
-		Assert.Equal(0x80000000u, decoder.CD908480);
-		Assert.Equal(0x40000080u, decoder.hz);
+		Assert.Equal(0x80000000u, decoder.Range);
+		Assert.Equal(0x40000080u, decoder.Code);
 		// Probability 1024 - 32 = 992: bound 0x100000 * 992 = 0x3E000000, again a 1.
 		Assert.Equal(1u, bit.DecodeBit(decoder));
-		Assert.Equal(0x42000000u, decoder.CD908480);
-		Assert.Equal(0x02000080u, decoder.hz);
+		Assert.Equal(0x42000000u, decoder.Range);
+		Assert.Equal(0x02000080u, decoder.Code);
 		// Probability 992 - 31 = 961: bound 0x8400 * 961 = 0x1EF84000 is above the code, a 0.
 		Assert.Equal(0u, bit.DecodeBit(decoder));
-		Assert.Equal(0x1EF84000u, decoder.CD908480);
-		Assert.Equal(0x02000080u, decoder.hz);
+		Assert.Equal(0x1EF84000u, decoder.Range);
+		Assert.Equal(0x02000080u, decoder.Code);
 	}
 
 	[Fact]
