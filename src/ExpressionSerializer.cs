@@ -174,13 +174,13 @@ public partial class ExpressionSerializer
 		/// <summary>
 		/// After a multiply, this field holds bits 64..127 of the product.
 		/// </summary>
-		public ulong Low;
+		public ulong High;
 
 		
 		/// <summary>
 		/// After a multiply, this field holds bits 0..63 of the product.
 		/// </summary>
-		public ulong High;
+		public ulong Low;
 
 		
 		public void MultiplyUnsigned(ulong left, ulong right)
@@ -213,9 +213,9 @@ public partial class ExpressionSerializer
 				}
 			}
 			// For example, 0xFFFFFFFFFFFFFFFF × 2 gives the limbs FFFFFFFE, FFFFFFFF, 1, 0, so
-			// High = 0xFFFFFFFFFFFFFFFE and Low = 1.
-			this.High = result[0] + ((ulong)result[1] << 32);
-			this.Low = result[2] + ((ulong)result[3] << 32);
+			// Low = 0xFFFFFFFFFFFFFFFE and High = 1.
+			this.Low = result[0] + ((ulong)result[1] << 32);
+			this.High = result[2] + ((ulong)result[3] << 32);
 		}
 
 		
@@ -234,8 +234,8 @@ public partial class ExpressionSerializer
 				right = -right;
 			}
 			MultiplyUnsigned((ulong)left, (ulong)right);
-			// For example, -1 × 2 multiplies 1 × 2 = 2, and negation then leaves High =
-			// 0xFFFFFFFFFFFFFFFE and Low as all ones, which is -2.
+			// For example, -1 × 2 multiplies 1 × 2 = 2, and negation then leaves Low =
+			// 0xFFFFFFFFFFFFFFFE and High as all ones, which is -2.
 			if (leftNegative ^ rightNegative)
 			{
 				Negate();
@@ -244,19 +244,19 @@ public partial class ExpressionSerializer
 
 		
 		/// <summary>
-		/// Negates the 128-bit value in two's complement. High is negated, and Low becomes ~Low
-		/// plus one only when High was zero. The plus one comes from decrementing before inverting,
+		/// Negates the 128-bit value in two's complement. Low is negated, and High becomes ~High
+		/// plus one only when Low was zero. The plus one comes from decrementing before inverting,
 		/// since ~(x - 1) equals -x.
 		/// </summary>
 		public void Negate()
 		{
-			ulong previous = this.High;
-			this.High = (ulong)(-(long)this.High);
+			ulong previous = this.Low;
+			this.Low = (ulong)(-(long)this.Low);
 			if (previous == 0UL)
 			{
-				this.Low = this.Low - 1UL;
+				this.High = this.High - 1UL;
 			}
-			this.Low = ~this.Low;
+			this.High = ~this.High;
 		}
 
 		
@@ -550,10 +550,10 @@ public partial class ExpressionSerializer
 				ulong rightValue = right.AsUInt64();
 				WideInteger product = new WideInteger();
 				product.MultiplyUnsigned(leftValue, rightValue);
-				LongValue result = new LongValue((long)product.High);
+				LongValue result = new LongValue((long)product.Low);
 				// A nonzero upper half means the unsigned product exceeded 64 bits; for example,
 				// 0xFFFFFFFFFFFFFFFF × 2 leaves an upper half of 1 and sets 64.
-				if (product.Low != 0UL)
+				if (product.High != 0UL)
 				{
 					result.SetStoredInt(64);
 				}
@@ -563,12 +563,12 @@ public partial class ExpressionSerializer
 			long rightSigned = right.AsInt64();
 			WideInteger signedProduct = new WideInteger();
 			signedProduct.MultiplySigned(leftSigned, rightSigned);
-			LongValue signedResult = new LongValue((long)signedProduct.High);
+			LongValue signedResult = new LongValue((long)signedProduct.Low);
 			// A signed product fits only when the upper half is the sign extension of the lower
 			// half. For example, -1 × 2 gives a lower half of -2 and an upper half of -1, so no 16
 			// flag is set.
-			long expectedLow = (long)signedProduct.High >= 0L ? 0L : -1L;
-			if ((long)signedProduct.Low != expectedLow)
+			long expectedHigh = (long)signedProduct.Low >= 0L ? 0L : -1L;
+			if ((long)signedProduct.High != expectedHigh)
 			{
 				signedResult.SetStoredInt(16);
 			}
