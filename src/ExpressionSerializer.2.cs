@@ -366,7 +366,7 @@ public partial class ExpressionSerializer
         }
     }
 
-    private sealed partial class LogicalOps : NumericValue
+    private sealed partial class FloatValue : NumericValue
     {
         /// <summary>
         /// Single-precision operand; the static helpers read both sides with AsSingle, so any Value
@@ -374,14 +374,14 @@ public partial class ExpressionSerializer
         /// </summary>
         private float value;
 
-        public LogicalOps(float value)
+        public FloatValue(float value)
         {
             this.value = value;
         }
 
         public static Value Add(Value left, Value right)
         {
-            return new LogicalOps(left.AsSingle() + right.AsSingle());
+            return new FloatValue(left.AsSingle() + right.AsSingle());
         }
 
         /// <summary>
@@ -390,7 +390,7 @@ public partial class ExpressionSerializer
         /// </summary>
         public static Value Divide(Value left, Value right)
         {
-            return new LogicalOps(left.AsSingle() / right.AsSingle());
+            return new FloatValue(left.AsSingle() / right.AsSingle());
         }
 
         public static Value FromUInt64(Value source)
@@ -404,23 +404,23 @@ public partial class ExpressionSerializer
                 single = num;
             else
                 single = (long)num;
-            return new LogicalOps(single);
+            return new FloatValue(single);
         }
 
         public static Value Modulo(Value left, Value right)
         {
             // Float remainder keeps the dividend's sign: -7 % 3 gives -1.
-            return new LogicalOps(left.AsSingle() % right.AsSingle());
+            return new FloatValue(left.AsSingle() % right.AsSingle());
         }
 
         public static Value Clone(Value source)
         {
-            return new LogicalOps(source.AsSingle());
+            return new FloatValue(source.AsSingle());
         }
 
         public static Value Negate(Value source)
         {
-            return new LogicalOps(-source.AsSingle());
+            return new FloatValue(-source.AsSingle());
         }
 
         public static Value Compare(Value left, Value right)
@@ -439,7 +439,7 @@ public partial class ExpressionSerializer
 
         public static Value Quotient(Value left, Value right)
         {
-            return new LogicalOps(left.AsSingle() / right.AsSingle());
+            return new FloatValue(left.AsSingle() / right.AsSingle());
         }
 
         public override IntPtr ToIntPtr()
@@ -534,7 +534,7 @@ public partial class ExpressionSerializer
 
         public override Value Clone()
         {
-            return new LogicalOps(value);
+            return new FloatValue(value);
         }
     }
 

@@ -105,7 +105,7 @@ public partial class ExpressionSerializer
 	}
 
 	
-	private sealed partial class PointerValue2 : Value
+	private sealed partial class PointerValue : Value
 	{
 		
 		private Type valueType;
@@ -114,7 +114,7 @@ public partial class ExpressionSerializer
 		private object boxedValue;
 
 		
-		public PointerValue2(object value, Type type)
+		public PointerValue(object value, Type type)
 		{
 			this.boxedValue = value;
 			this.valueType = type;
@@ -142,7 +142,7 @@ public partial class ExpressionSerializer
 		
 		public override Value Clone()
 		{
-			return new PointerValue2(this.boxedValue, this.valueType);
+			return new PointerValue(this.boxedValue, this.valueType);
 		}
 
 		
@@ -361,13 +361,13 @@ public partial class ExpressionSerializer
 	/// inner write. GetValueType and IsPlaceholder pass through with no barrier, and Clone always
 	/// throws.
 	/// </summary>
-	private sealed class BoxedValue2 : NumericValue
+	private sealed class VolatileValue : NumericValue
 	{
 		
 		private Value target;
 
 		
-		public BoxedValue2(Value value)
+		public VolatileValue(Value value)
 		{
 			this.target = value;
 		}

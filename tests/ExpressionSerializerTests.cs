@@ -76,7 +76,7 @@ public class ExpressionSerializerTests
 
 	private static readonly Type LongValue = Interpreter.Type("LongValue");
 
-	private static readonly Type LogicalOps = Interpreter.Type("LogicalOps");
+	private static readonly Type FloatValue = Interpreter.Type("FloatValue");
 
 	private static object Long(long value, int flags = 0)
 	{
@@ -87,7 +87,7 @@ public class ExpressionSerializerTests
 
 	private static object Float(float value)
 	{
-		return Interpreter.New("LogicalOps", value);
+		return Interpreter.New("FloatValue", value);
 	}
 
 	[Fact]
@@ -128,10 +128,10 @@ public class ExpressionSerializerTests
 
 		unsafe
 		{
-			object pointer = Interpreter.New("PointerValue2", Pointer.Box((void*)0x1234, typeof(byte*)), typeof(byte*));
+			object pointer = Interpreter.New("PointerValue", Pointer.Box((void*)0x1234, typeof(byte*)), typeof(byte*));
 			Assert.Equal(new IntPtr(0x1234), Interpreter.Call(Interpreter.Call(pointer, "AsNumericValue"), "ToIntPtr"));
 		}
-		object nullPointer = Interpreter.New("PointerValue2", null, typeof(byte*));
+		object nullPointer = Interpreter.New("PointerValue", null, typeof(byte*));
 		Assert.Equal(IntPtr.Zero, Interpreter.Call(Interpreter.Call(nullPointer, "AsNumericValue"), "ToIntPtr"));
 
 		short[] array = { 1, -2 };
@@ -174,16 +174,16 @@ public class ExpressionSerializerTests
 	[Fact]
 	public void FloatArithmeticAndComparisons()
 	{
-		Assert.Equal(3.5f, Interpreter.Read(Interpreter.Call(LogicalOps, "Add", Float(1.5f), Long(2))));
-		Assert.Equal(float.PositiveInfinity, Interpreter.Read(Interpreter.Call(LogicalOps, "Divide", Float(1), Float(0))));
-		Assert.Equal(-1f, Interpreter.Read(Interpreter.Call(LogicalOps, "Modulo", Float(-7), Float(3))));
-		Assert.Equal(-1f, Interpreter.Read(Interpreter.Call(LogicalOps, "FromUInt64", Long(-1))));
-		Assert.Equal(18446744073709551615f, Interpreter.Read(Interpreter.Call(LogicalOps, "FromUInt64", Long(-1, 4))));
+		Assert.Equal(3.5f, Interpreter.Read(Interpreter.Call(FloatValue, "Add", Float(1.5f), Long(2))));
+		Assert.Equal(float.PositiveInfinity, Interpreter.Read(Interpreter.Call(FloatValue, "Divide", Float(1), Float(0))));
+		Assert.Equal(-1f, Interpreter.Read(Interpreter.Call(FloatValue, "Modulo", Float(-7), Float(3))));
+		Assert.Equal(-1f, Interpreter.Read(Interpreter.Call(FloatValue, "FromUInt64", Long(-1))));
+		Assert.Equal(18446744073709551615f, Interpreter.Read(Interpreter.Call(FloatValue, "FromUInt64", Long(-1, 4))));
 
-		Assert.Equal(1, Interpreter.Read(Interpreter.Call(LogicalOps, "Compare", Float(2), Long(2))));
-		Assert.Equal(32, Interpreter.Read(Interpreter.Call(LogicalOps, "Compare", Float(1.5f), Float(2))));
-		Assert.Equal(0, Interpreter.Read(Interpreter.Call(LogicalOps, "Compare", Float(3), Float(2))));
-		Assert.Equal(0, Interpreter.Read(Interpreter.Call(LogicalOps, "Compare", Float(float.NaN), Float(2))));
+		Assert.Equal(1, Interpreter.Read(Interpreter.Call(FloatValue, "Compare", Float(2), Long(2))));
+		Assert.Equal(32, Interpreter.Read(Interpreter.Call(FloatValue, "Compare", Float(1.5f), Float(2))));
+		Assert.Equal(0, Interpreter.Read(Interpreter.Call(FloatValue, "Compare", Float(3), Float(2))));
+		Assert.Equal(0, Interpreter.Read(Interpreter.Call(FloatValue, "Compare", Float(float.NaN), Float(2))));
 
 		Type boxedValue = Interpreter.Type("BoxedValue");
 		object shared = new object();
@@ -227,7 +227,7 @@ public class ExpressionSerializerTests
 	public void BarrierWrapperPassesReadsAndWritesThrough()
 	{
 		object inner = Long(5);
-		object barrier = Interpreter.New("BoxedValue2", inner);
+		object barrier = Interpreter.New("VolatileValue", inner);
 		Assert.Equal(5L, Interpreter.Call(barrier, "AsInt64"));
 		Interpreter.Call(barrier, "SetObject", 8);
 		Assert.Equal(8L, Interpreter.Read(inner));
@@ -235,7 +235,7 @@ public class ExpressionSerializerTests
 		Assert.Throws<InvalidOperationException>(() => Interpreter.Call(barrier, "Clone"));
 
 		Box box = new Box();
-		Interpreter.Call(Interpreter.New("BoxedValue2", Interpreter.New("BoxedValue", box)), "SetFieldValue", typeof(Box).GetField("X"), 3);
+		Interpreter.Call(Interpreter.New("VolatileValue", Interpreter.New("BoxedValue", box)), "SetFieldValue", typeof(Box).GetField("X"), 3);
 		Assert.Equal(3, box.X);
 	}
 
