@@ -40,11 +40,9 @@ public partial class ExpressionSerializer
 		
 		public override void SetObject(object value)
 		{
-			ShortValue self = this;
 			// Convert.ToUInt16 throws OverflowException for numbers outside 0..65535, and the
-			// assignment after it is then skipped, so the old value stays.
-			ushort converted = Convert.ToUInt16(value);
-			self.shortValue = converted;
+			// assignment is then skipped, so the old value stays.
+			this.shortValue = Convert.ToUInt16(value);
 		}
 	}
 
@@ -67,27 +65,22 @@ public partial class ExpressionSerializer
 		
 		public override object GetFieldValue(FieldInfo field)
 		{
-			ObjectWrapper self = this;
-			return self.inner.GetFieldValue(field);
+			return this.inner.GetFieldValue(field);
 		}
 
 		public override Type GetValueType()
 		{
-			Value value = this.inner;
-			return value.GetValueType();
+			return this.inner.GetValueType();
 		}
 
 		public override void SetObject(object value)
 		{
-			Value wrapped = this.inner;
-			wrapped.SetObject(value);
+			this.inner.SetObject(value);
 		}
 
 		public override object GetObject()
 		{
-			ObjectWrapper self = this;
-			Value value = self.inner;
-			return value.GetObject();
+			return this.inner.GetObject();
 		}
 
 		public override Value Clone()
@@ -298,17 +291,14 @@ public partial class ExpressionSerializer
 		public override NumericValue AsNumericValue()
 		{
 			// Widens the byte to Int32Value, so numeric operations see it as 0..255.
-			int value = this.AsInt32();
-			return new Int32Value(value);
+			return new Int32Value(this.AsInt32());
 		}
 
 		
 		public override void SetObject(object value)
 		{
-			ByteValue self = this;
 			// Convert.ToByte throws OverflowException for values outside 0..255.
-			byte converted = Convert.ToByte(value);
-			self.byteValue = converted;
+			this.byteValue = Convert.ToByte(value);
 		}
 
 		
@@ -321,7 +311,7 @@ public partial class ExpressionSerializer
 		
 		public override int AsInt32()
 		{
-			return (int)this.byteValue;
+			return this.byteValue;
 		}
 
 		
@@ -333,13 +323,13 @@ public partial class ExpressionSerializer
 		
 		public override uint AsUInt32()
 		{
-			return (uint)this.byteValue;
+			return this.byteValue;
 		}
 
 		
 		public override ushort AsUInt16()
 		{
-			return (ushort)this.byteValue;
+			return this.byteValue;
 		}
 
 		
@@ -351,7 +341,7 @@ public partial class ExpressionSerializer
 		
 		public override short AsInt16()
 		{
-			return (short)this.byteValue;
+			return this.byteValue;
 		}
 	}
 
@@ -384,15 +374,13 @@ public partial class ExpressionSerializer
 		public override void SetObject(object value)
 		{
 			Thread.MemoryBarrier();
-			Value wrapped = this.target;
-			wrapped.SetObject(value);
+			this.target.SetObject(value);
 		}
 
 		
 		public override object GetObject()
 		{
-			Value wrapped = this.target;
-			object result = wrapped.GetObject();
+			object result = this.target.GetObject();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -400,8 +388,7 @@ public partial class ExpressionSerializer
 		
 		public override double ToDouble()
 		{
-			Value wrapped = this.target;
-			double result = wrapped.ToDouble();
+			double result = this.target.ToDouble();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -417,8 +404,7 @@ public partial class ExpressionSerializer
 		
 		public override uint AsUInt32()
 		{
-			Value wrapped = this.target;
-			uint result = wrapped.AsUInt32();
+			uint result = this.target.AsUInt32();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -442,8 +428,7 @@ public partial class ExpressionSerializer
 		
 		public override int AsInt32()
 		{
-			Value wrapped = this.target;
-			int result = wrapped.AsInt32();
+			int result = this.target.AsInt32();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -481,8 +466,7 @@ public partial class ExpressionSerializer
 		
 		public override ulong AsUInt64()
 		{
-			Value wrapped = this.target;
-			ulong result = wrapped.AsUInt64();
+			ulong result = this.target.AsUInt64();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -490,8 +474,7 @@ public partial class ExpressionSerializer
 		
 		public override bool AsBoolean()
 		{
-			Value wrapped = this.target;
-			bool result = wrapped.AsBoolean();
+			bool result = this.target.AsBoolean();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -499,8 +482,7 @@ public partial class ExpressionSerializer
 		
 		public override bool IsPlaceholder()
 		{
-			Value wrapped = this.target;
-			return wrapped.IsPlaceholder();
+			return this.target.IsPlaceholder();
 		}
 
 		
@@ -513,8 +495,7 @@ public partial class ExpressionSerializer
 		public override void SetFieldValue(FieldInfo field, object value)
 		{
 			Thread.MemoryBarrier();
-			Value wrapped = this.target;
-			wrapped.SetFieldValue(field, value);
+			this.target.SetFieldValue(field, value);
 		}
 	}
 
@@ -592,7 +573,7 @@ public partial class ExpressionSerializer
 		public override float AsSingle()
 		{
 			// A float keeps 24 significant bits, so values above 2^24 may round.
-			return (float)this.longValue;
+			return this.longValue;
 		}
 
 		
@@ -603,16 +584,14 @@ public partial class ExpressionSerializer
 
 		public override double ToDouble()
 		{
-			return (double)this.longValue;
+			return this.longValue;
 		}
 
 		public override void SetObject(object value)
 		{
-			LongValue self = this;
 			// Convert.ToInt64 rounds fractional doubles to the nearest even value and throws
 			// OverflowException when the value is out of range.
-			long converted = Convert.ToInt64(value);
-			self.longValue = converted;
+			this.longValue = Convert.ToInt64(value);
 		}
 
 		public override short AsInt16()
@@ -653,10 +632,8 @@ public partial class ExpressionSerializer
 			// Computes ~(left | right); for example, low bits 1100 and 1010 give 0001, with every
 			// higher bit set.
 			ulong invertedLeft = ~left.AsUInt64();
-			ulong rightValue = right.AsUInt64();
-			ulong invertedRight = ~rightValue;
-			ulong result = invertedLeft & invertedRight;
-			return new LongValue((long)result);
+			ulong invertedRight = ~right.AsUInt64();
+			return new LongValue((long)(invertedLeft & invertedRight));
 		}
 
 		
@@ -680,7 +657,7 @@ public partial class ExpressionSerializer
 			}
 			else
 			{
-				value = (long)(uint)this.longValue;
+				value = (uint)this.longValue;
 			}
 			return new UIntPtr((ulong)value);
 		}
