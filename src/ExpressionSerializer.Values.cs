@@ -194,20 +194,20 @@ public partial class ExpressionSerializer
         /// </summary>
         public static Value MatchesType(Value value, Type type)
         {
-            int num = 0;
+            int flags = 0;
             object obj = value.GetObject();
             if (obj == null)
             {
-                num |= 1;
+                flags |= 1;
             }
             else
             {
                 Type objectType = obj.GetType();
                 if (objectType == type || type.IsAssignableFrom(objectType))
-                    num |= 1;
+                    flags |= 1;
             }
 
-            return new Int32Value(num);
+            return new Int32Value(flags);
         }
 
         public virtual NumericValue AsNumericValue()
@@ -395,16 +395,16 @@ public partial class ExpressionSerializer
 
         public static Value FromUInt64(Value source)
         {
-            ulong num = source.AsUInt64();
-            float single;
+            ulong bits = source.AsUInt64();
+            float result;
             // Bit 4 of the stored flags marks the source as unsigned. With all 64 bits set, the
             // unsigned path gives about 1.8447e19 while the signed path reads them as -1 and gives
             // -1.0.
             if ((source.GetStoredInt() & 4) != 0)
-                single = num;
+                result = bits;
             else
-                single = (long)num;
-            return new FloatValue(single);
+                result = (long)bits;
+            return new FloatValue(result);
         }
 
         public static Value Modulo(Value left, Value right)
@@ -425,16 +425,16 @@ public partial class ExpressionSerializer
 
         public static Value Compare(Value left, Value right)
         {
-            float single = left.AsSingle();
-            float single2 = right.AsSingle();
-            int num = 0;
+            float leftValue = left.AsSingle();
+            float rightValue = right.AsSingle();
+            int flags = 0;
             // Flags: 2 vs 2 gives 1, 1.5 vs 2 gives 32, 3 vs 2 gives 0; a NaN on either side fails
             // both tests and also gives 0.
-            if (single == single2)
-                num |= 1;
-            else if (single < single2)
-                num |= 32;
-            return new Int32Value(num);
+            if (leftValue == rightValue)
+                flags |= 1;
+            else if (leftValue < rightValue)
+                flags |= 32;
+            return new Int32Value(flags);
         }
 
         public static Value Quotient(Value left, Value right)
@@ -553,14 +553,14 @@ public partial class ExpressionSerializer
         /// </summary>
         public static Value CompareObjects(Value left, Value right)
         {
-            object object1 = left.GetObject();
-            object object2 = right.GetObject();
-            int num = 0;
-            if (object1 == object2)
-                num |= 1;
-            else if (object1 == null)
-                num |= 32;
-            return new Int32Value(num);
+            object leftObject = left.GetObject();
+            object rightObject = right.GetObject();
+            int flags = 0;
+            if (leftObject == rightObject)
+                flags |= 1;
+            else if (leftObject == null)
+                flags |= 32;
+            return new Int32Value(flags);
         }
 
         public override object GetObject()
