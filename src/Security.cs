@@ -219,7 +219,7 @@ public class LzWindow
 			{
 				pos = 0u;
 			}
-			this._buffer[(int)this._pos++] = this._buffer[(int)pos++];
+			this._buffer[this._pos++] = this._buffer[pos++];
 			if (this._pos >= this._windowSize)
 			{
 				this.Flush();
@@ -229,7 +229,7 @@ public class LzWindow
 
 	public void PutByte(byte value)
 	{
-		this._buffer[(int)this._pos++] = value;
+		this._buffer[this._pos++] = value;
 		if (this._pos >= this._windowSize)
 		{
 			this.Flush();
@@ -284,7 +284,7 @@ public class LzWindow
 		{
 			pos += this._windowSize;
 		}
-		return this._buffer[(int)pos];
+		return this._buffer[pos];
 	}
 
 	/// <summary>
@@ -295,7 +295,7 @@ public class LzWindow
 	{
 		if (this._windowSize != windowSize)
 		{
-			this._buffer = new byte[(int)windowSize];
+			this._buffer = new byte[windowSize];
 		}
 		this._windowSize = windowSize;
 		this._pos = 0u;
